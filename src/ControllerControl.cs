@@ -299,7 +299,7 @@ namespace MediaController
                             RendererViewModel.Play();
                         }
                     }
-                    else if(RendererViewModel.CurrentState != PlayState.Stop)
+                    else if(RendererViewModel.CurrentState != PlayState.Stopped)
                     {
                         RendererViewModel.Play();
                     }
@@ -364,7 +364,7 @@ namespace MediaController
                                     RendererViewModel.Play();
                                 }
                             }
-                            else if(RendererViewModel.CurrentState != PlayState.Stop)
+                            else if(RendererViewModel.CurrentState != PlayState.Stopped)
                             {
                                 RendererViewModel.Play();
                             }
@@ -396,7 +396,7 @@ namespace MediaController
             {
                 // Stopped or paused shuffles around the current index. While playing, it passes -1
                 // and restarts the index at 0.
-                if (RendererViewModel.CurrentState == PlayState.Stop || RendererViewModel.CurrentState == PlayState.Pause)
+                if (RendererViewModel.CurrentState == PlayState.Stopped || RendererViewModel.CurrentState == PlayState.Pause)
                 {
                     RendererViewModel.PlayList.Shuffle(RendererViewModel.CurrentIndex);
                 }

@@ -1,8 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Brabevia.MediaController.Helpers;
 using MediaController.ViewModels;
-using MediaController.Windows;
 
 namespace MediaController
 {

@@ -8,6 +8,6 @@ namespace MediaController.Datasources
         /// <summary>
         /// Args carry the values passed along when the action finished.
         /// </summary>
-        void InvokeActionFinished(string actionName, object[] args);
+        void InvokeActionFinished(string actionName, params object[] args);
     }
 }

@@ -65,7 +65,7 @@ namespace MediaController.Datasources
                     UserMediaSharingType = WMLSSAssembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     UserMediaSharing     = WMLSSAssembly.CreateInstance(UserMediaSharingType.FullName);
                     UserMediaSharingType.InvokeMember("showShareMediaCPL",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod, null,
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.InvokeMethod, null,
                         UserMediaSharing, new object[] { null });
                 }
             }
@@ -102,10 +102,10 @@ namespace MediaController.Datasources
                     UserMediaSharingType = WMLSSAssembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     UserMediaSharing = WMLSSAssembly.CreateInstance(UserMediaSharingType.FullName);
                     UserMediaSharingType.InvokeMember("userHomeMediaSharingState",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.SetProperty, null,
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.SetProperty, null,
                         UserMediaSharing, new object[] { value });
                     UserMediaSharingType.InvokeMember("allowSharingToAllDevices",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.SetProperty, null,
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.SetProperty, null,
                         UserMediaSharing, new object[] { value });
                 }
 
@@ -149,7 +149,7 @@ namespace MediaController.Datasources
                     UserMediaSharingType = WMLSSAssembly.GetType("WMLSS.WindowsMediaLibrarySharingServicesClass");
                     UserMediaSharing = WMLSSAssembly.CreateInstance(UserMediaSharingType.FullName);
                     return (bool)UserMediaSharingType.InvokeMember("userHomeMediaSharingState",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.GetProperty, null,
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null,
                         UserMediaSharing, null);
                 }
 
@@ -180,7 +180,7 @@ namespace MediaController.Datasources
                     UserMediaSharing = WMLSSAssembly.CreateInstance(UserMediaSharingType.FullName);
 
                     return (string)UserMediaSharingType.InvokeMember("userHomeMediaSharingLibraryName",
-                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.GetProperty, null,
+                        System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.GetProperty, null,
                         UserMediaSharing, null);
                 }
 
@@ -647,7 +647,8 @@ namespace MediaController.Datasources
                     }
                     // The COM collection is released on every page rather than left for the
                     // garbage collector.
-                    Marshal.ReleaseComObject(objs);
+                    if (Marshal.IsComObject(objs))
+                        Marshal.ReleaseComObject(objs);
                 } // while (true)
 
                 l.Sort(delegate(LibraryContainer a, LibraryContainer b)

@@ -777,7 +777,7 @@ namespace MediaController.Datasources
 
                         }
                         ResolutionHelper.SanitizeMetadata(ref metadata,possibleMatchedResolutions);
-                        string strCurrentURI = MediaController.DeviceSpecific.Helper.UrlCleanup(match.Url).ToString();
+                        string strCurrentURI = MediaController.Helper.UrlCleanup(match.Url).ToString();
                         // The loopback host in the metadata is replaced by the public address so
                         // that the renderer can reach this machine. The log line below substitutes
                         // associatedIP instead, so the logged host can differ from the one sent.
@@ -1182,17 +1182,17 @@ namespace MediaController.Datasources
             {
                 LogProvider.WriteEvent("Init", ex);
 
-                if (transport != null)
+                if (transport != null && Marshal.IsComObject(transport.Transport))
                 {
                     Marshal.ReleaseComObject(transport.Transport);
                 }
 
-                if (rendererClass != null)
+                if (rendererClass != null && Marshal.IsComObject(rendererClass))
                 {
                     Marshal.ReleaseComObject(rendererClass);
                 }
 
-                if (connectionManager != null)
+                if (connectionManager != null && Marshal.IsComObject(connectionManager))
                 {
                     Marshal.ReleaseComObject(connectionManager);
                 }
@@ -1221,17 +1221,17 @@ namespace MediaController.Datasources
         {
             if (!this.disposed)
             {
-                if (transport != null)
+                if (transport != null && Marshal.IsComObject(transport.Transport))
                 {
                     Marshal.ReleaseComObject(transport.Transport);
                 }
 
-                if (rendererClass != null)
+                if (rendererClass != null && Marshal.IsComObject(rendererClass))
                 {
                     Marshal.ReleaseComObject(rendererClass);
                 }
 
-                if (connectionManager != null)
+                if (connectionManager != null && Marshal.IsComObject(connectionManager))
                 {
                     Marshal.ReleaseComObject(connectionManager);
                 }
@@ -1302,7 +1302,7 @@ namespace MediaController.Datasources
                 }
                 else if (message.Equals("Mute", StringComparison.OrdinalIgnoreCase))
                 {
-                    EventProvider.Update("Volume", value);
+                    EventProvider.Update("Mute", value);
                 }
                 else if (message.Equals("Volume", StringComparison.OrdinalIgnoreCase))
                 {

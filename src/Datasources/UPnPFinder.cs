@@ -115,7 +115,7 @@ namespace MediaController.Datasources
 			{
 				// After a COM failure the finder is released, and the next Find builds a new one
 				// with fresh headers.
-				if (m_serverFinder != null)
+				if (m_serverFinder != null && Marshal.IsComObject(m_serverFinder))
 				{
 					Marshal.ReleaseComObject(m_serverFinder);
 					m_serverFinder = null;
@@ -157,7 +157,7 @@ namespace MediaController.Datasources
 					deviceRemovedCallback    = null;
 				}
 
-				if (m_serverFinder != null)
+				if (m_serverFinder != null && Marshal.IsComObject(m_serverFinder))
 				{
 					Marshal.ReleaseComObject(m_serverFinder);
 				}

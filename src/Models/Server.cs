@@ -56,7 +56,7 @@ namespace MediaController.Models
         {
             if (!disposed)
             {
-                if (InternalDevice != null)
+                if (InternalDevice != null && System.Runtime.InteropServices.Marshal.IsComObject(InternalDevice))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(InternalDevice);
                 }

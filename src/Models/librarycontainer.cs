@@ -272,7 +272,7 @@ namespace MediaController.Models
         {
             if (!disposed)
             {
-                if (InternalObject != null)
+                if (InternalObject != null && System.Runtime.InteropServices.Marshal.IsComObject(InternalObject))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(InternalObject);
                 }

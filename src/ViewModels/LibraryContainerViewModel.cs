@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 using UPNPAVTOOLKITlib;
 using MediaController.Commands;
-using MediaController.Comparer;
 using MediaController.Models;
 
 namespace MediaController.ViewModels

@@ -17,10 +17,8 @@ using System.Windows.Threading;
 using System.Xml.Serialization;
 using MediaController.Commands;
 using MediaController.Datasources;
-using MediaController.Localization;
 using MediaController.Models;
-using MediaController.Utils;
-using UPNPAVTOOLKITLib;
+using UPNPAVTOOLKITlib;
 using UPNPLib;
 using System.ComponentModel;
 using System.Windows.Input;
@@ -92,6 +90,7 @@ namespace MediaController.ViewModels {
             _timer = new Timer(TrackUpdatePosition, null, GetTimerUpdateTime(), Timeout.Infinite);
 
             _renderer.InvokeActionFinishedDelegate += InvokeActionFinished;
+            _renderer.StateChanged += Renderer_StateChanged;
 
             _slideshowHelper = new SlideshowHelper();
 

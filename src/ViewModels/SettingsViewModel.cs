@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using MediaController.Collections;
 using MediaController.Commands;
 
 namespace MediaController.ViewModels

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Brabevia.MediaController.Helpers;
-using MediaController.Windows;
 
 namespace Brabevia.MediaController.Views
 {

@@ -1,0 +1,21 @@
+using System.ComponentModel;
+
+namespace MediaController.ViewModels
+{
+    /// <summary>
+    /// Base of the view models: raises PropertyChanged for the views bound to them.
+    /// </summary>
+    public class ViewModelBase : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null)
+            {
+                handler(this, new PropertyChangedEventArgs(propertyName));
+            }
+        }
+    }
+}
