@@ -51,11 +51,12 @@ namespace MediaController
 		{
 			try
 			{
-				// The stack trace is read here but not shown or logged; only a failure inside this
-				// handler shows a message box.
+				// The exception is shown by the main view model's error notice; only a failure
+				// inside this handler shows a message box.
 				MainViewModel vm = App.Current.MainWindow.DataContext as MainViewModel;
 				if (vm != null)
 				{
+					vm.ShowException(e.Exception);
 					Exception exception = e.Exception.InnerException;
 					string sTrace = null;
 					if (exception != null)

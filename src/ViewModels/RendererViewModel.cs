@@ -662,7 +662,11 @@ namespace MediaController.ViewModels {
             }
         }
 
+        /// <summary>
+        /// A picture starts its slideshow clock, or resumes it after a pause.
+        /// </summary>
         private void OnPlayPictureSucceeded() {
+            _slideshowHelper.StartOrResume();
         }
 
         /// <summary>
@@ -1417,6 +1421,8 @@ namespace MediaController.ViewModels {
         private void PlaySucceeded(string guid) {
             if (!CurrentTrack.IsPictureTrack) {
                 OnPlayAudioOrVideoSucceeded();
+            } else {
+                OnPlayPictureSucceeded();
             }
 
             playerState = PlayerState.Play;
