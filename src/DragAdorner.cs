@@ -57,7 +57,7 @@ namespace MediaController
 
         private void UpdatePosition()
         {
-            AdornerLayer layer = Parent as AdornerLayer;
+            AdornerLayer layer = AdornerLayer.GetAdornerLayer(AdornedElement);
             if (layer != null)
             {
                 layer.Update(AdornedElement);

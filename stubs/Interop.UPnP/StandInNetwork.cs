@@ -121,8 +121,10 @@ namespace StandIn
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception)
             {
+                // A client that hangs up early, as the program's reachability check does, ends
+                // its answer.
             }
         }
     }
