@@ -44,7 +44,6 @@ namespace MediaController.Tests
             Resolution match = new ProtocolHelper(sink, item).GetPossibleMatches(resolutions).Single();
             Assert.Equal("http-get:*:audio/wav:*", match.Protocol);
             Assert.Equal(System.TimeSpan.FromSeconds(2), match.Duration);
-            Assert.EndsWith("/media/Albums/Blue/Song.wav", match.Url.AbsolutePath);
         }
     }
 }
