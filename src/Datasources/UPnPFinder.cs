@@ -115,9 +115,10 @@ namespace MediaController.Datasources
 			{
 				// After a COM failure the finder is released, and the next Find builds a new one
 				// with fresh headers.
-				if (m_serverFinder != null && Marshal.IsComObject(m_serverFinder))
+				if (m_serverFinder != null)
 				{
-					Marshal.ReleaseComObject(m_serverFinder);
+					if (Marshal.IsComObject(m_serverFinder))
+						Marshal.ReleaseComObject(m_serverFinder);
 					m_serverFinder = null;
 				}
 			}
