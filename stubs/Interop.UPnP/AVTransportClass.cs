@@ -5,22 +5,13 @@ using StandIn;
 
 namespace UPNPAVTOOLKITlib
 {
-    public class AVTransportClass
+    public class AVTransportClass : BoundRendererService
     {
         private readonly List<IUPnPEventSink> eventSinks = new List<IUPnPEventSink>();
 
-        internal StandInRenderer Renderer { get; set; }
-
-        private StandInRenderer Bound
+        public AVTransportClass()
+            : base("AVTransport")
         {
-            get
-            {
-                if (Renderer == null)
-                {
-                    throw StandInNetwork.Error("AVTransport is not bound to a renderer.");
-                }
-                return Renderer;
-            }
         }
 
         public void Advise(int InstanceID, IEventSink2 pSubscriber) { Bound.Advise(Bound.TransportSinks, pSubscriber); }

@@ -46,6 +46,34 @@ namespace UPNPAVTOOLKITlib
     {
     }
 
+    /// <summary>
+    /// A wrapper of one of the stand-in renderer's services; its actions fail until the
+    /// ConnectionManager's Init binds it to the renderer.
+    /// </summary>
+    public abstract class BoundRendererService
+    {
+        private readonly string serviceName;
+
+        internal BoundRendererService(string serviceName)
+        {
+            this.serviceName = serviceName;
+        }
+
+        internal StandInRenderer Renderer { get; set; }
+
+        internal StandInRenderer Bound
+        {
+            get
+            {
+                if (Renderer == null)
+                {
+                    throw StandInNetwork.Error(serviceName + " is not bound to a renderer.");
+                }
+                return Renderer;
+            }
+        }
+    }
+
     public class ContentDirectoryClass
     {
         private StandInServer server;
@@ -86,54 +114,48 @@ namespace UPNPAVTOOLKITlib
         }
     }
 
-    public class AVConnectionManagerClass
+    public class AVConnectionManagerClass : BoundRendererService
     {
-        private StandInRenderer renderer;
+        public AVConnectionManagerClass()
+            : base("ConnectionManager")
+        {
+        }
 
         /// <summary>
         /// Binds the transport and rendering control wrappers to the renderer's services.
         /// </summary>
         public void Init(IUPnPDevice renderer, IUPnPDevice server, AVTransportClass avTransport, RenderingControlClass renderingControl)
         {
-            this.renderer = renderer as StandInRenderer;
-            if (this.renderer == null)
+            Renderer = renderer as StandInRenderer;
+            if (Renderer == null)
             {
                 throw StandInNetwork.Error("The device is not a media renderer.");
             }
-            avTransport.Renderer = this.renderer;
-            renderingControl.Renderer = this.renderer;
+            avTransport.Renderer = Renderer;
+            renderingControl.Renderer = Renderer;
         }
 
         public void GetProtocolInfo(ref string source, ref string sink)
         {
             source = "";
-            sink = Renderer.SinkProtocolInfo;
+            sink = Bound.SinkProtocolInfo;
         }
 
         public void PrepareForConnection(string remoteProtocolInfo, string peerConnectionManager, int peerConnectionId,
             string direction, ref int connectionId, ref int avTransportId, ref int renderingControlId)
         {
-            connectionId = Renderer.PrepareForConnection(remoteProtocolInfo, direction);
+            connectionId = Bound.PrepareForConnection(remoteProtocolInfo, direction);
             avTransportId = StandInRenderer.InstanceId;
             renderingControlId = StandInRenderer.InstanceId;
         }
-
-        private StandInRenderer Renderer
-        {
-            get
-            {
-                if (renderer == null)
-                {
-                    throw StandInNetwork.Error("ConnectionManager is not initialized.");
-                }
-                return renderer;
-            }
-        }
     }
 
-    public class RenderingControlClass
+    public class RenderingControlClass : BoundRendererService
     {
-        internal StandInRenderer Renderer { get; set; }
+        public RenderingControlClass()
+            : base("RenderingControl")
+        {
+        }
 
         public void Advise(int instanceId, IEventSink2 subscriber)
         {
@@ -163,18 +185,6 @@ namespace UPNPAVTOOLKITlib
         public void GetVolume(uint instanceId, string channel, ref ushort currentVolume)
         {
             currentVolume = Bound.GetVolume(channel);
-        }
-
-        private StandInRenderer Bound
-        {
-            get
-            {
-                if (Renderer == null)
-                {
-                    throw StandInNetwork.Error("RenderingControl is not bound to a renderer.");
-                }
-                return Renderer;
-            }
         }
     }
 }

@@ -139,12 +139,13 @@ namespace StandIn
         private XElement Describe(string path)
         {
             bool isRoot = path == root;
+            bool isFolder = Directory.Exists(path);
             string title = isRoot ? new DirectoryInfo(root).Name : Path.GetFileName(path);
-            var entry = new XElement(Didl + (Directory.Exists(path) ? "container" : "item"),
+            var entry = new XElement(Didl + (isFolder ? "container" : "item"),
                 new XAttribute("id", IdOf(path)),
                 new XAttribute("parentID", isRoot ? "-1" : IdOf(Path.GetDirectoryName(path))),
                 new XAttribute("restricted", "1"));
-            if (Directory.Exists(path))
+            if (isFolder)
             {
                 entry.Add(new XElement(Dc + "title", title),
                           new XElement(Upnp + "class", "object.container.storageFolder"));
