@@ -72,12 +72,26 @@ namespace MediaController
 
         public RendererMapping RendererMapping
         {
-            get { return rendererMapping ?? (rendererMapping = new RendererMapping()); }
+            get
+            {
+                if (rendererMapping == null)
+                {
+                    rendererMapping = new RendererMapping();
+                }
+                return rendererMapping;
+            }
         }
 
         public ILog LogProvider
         {
-            get { return logProvider ?? (logProvider = new FileLogger(UserSettings)); }
+            get
+            {
+                if (logProvider == null)
+                {
+                    logProvider = new FileLogger(UserSettings);
+                }
+                return logProvider;
+            }
         }
 
         /// <summary>

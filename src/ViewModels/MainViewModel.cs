@@ -166,27 +166,62 @@ namespace MediaController.ViewModels
 
         public ICommand OpenCommand
         {
-            get { return _openCommand ?? (_openCommand = new DelegateCommand<LibraryContainerViewModel>(OnOpen)); }
+            get
+            {
+                if (_openCommand == null)
+                {
+                    _openCommand = new DelegateCommand<LibraryContainerViewModel>(OnOpen);
+                }
+                return _openCommand;
+            }
         }
 
         public ICommand BreadCrumbCommand
         {
-            get { return _breadCrumbCommand ?? (_breadCrumbCommand = new DelegateCommand<BreadCrumbViewModel>(OnBreadCrumb)); }
+            get
+            {
+                if (_breadCrumbCommand == null)
+                {
+                    _breadCrumbCommand = new DelegateCommand<BreadCrumbViewModel>(OnBreadCrumb);
+                }
+                return _breadCrumbCommand;
+            }
         }
 
         public ICommand SearchCommand
         {
-            get { return _searchCommand ?? (_searchCommand = new DelegateCommand(OnSearch)); }
+            get
+            {
+                if (_searchCommand == null)
+                {
+                    _searchCommand = new DelegateCommand(OnSearch);
+                }
+                return _searchCommand;
+            }
         }
 
         public ICommand ConnectCommand
         {
-            get { return _connectCommand ?? (_connectCommand = new DelegateCommand(OnConnect)); }
+            get
+            {
+                if (_connectCommand == null)
+                {
+                    _connectCommand = new DelegateCommand(OnConnect);
+                }
+                return _connectCommand;
+            }
         }
 
         public ICommand ShowSettingsCommand
         {
-            get { return _showSettingsCommand ?? (_showSettingsCommand = new DelegateCommand(() => _settings.SettingsVisible = Visibility.Visible)); }
+            get
+            {
+                if (_showSettingsCommand == null)
+                {
+                    _showSettingsCommand = new DelegateCommand(() => _settings.SettingsVisible = Visibility.Visible);
+                }
+                return _showSettingsCommand;
+            }
         }
 
         /// <summary>

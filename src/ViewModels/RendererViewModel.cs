@@ -761,14 +761,14 @@ namespace MediaController.ViewModels {
         }
 
         /// <summary>
-        /// While playing, and with Position.Seconds above 3, this restarts the current track
+        /// While playing, and more than 3 seconds into the track, this restarts the current track
         /// instead of going back. From the first item it wraps to the last, and a picture gets a
         /// fresh slideshow clock.
         /// </summary>
         protected void OnPrevious() {
             if (CanMovePrevious) {
                 if (this.CurrentState == PlayState.Play) {
-                    if (PlayList[CurrentIndex].CurrentPosition.Position.Seconds > 3) {
+                    if (PlayList[CurrentIndex].CurrentPosition.Position.TotalSeconds > 3) {
                         SeekToPosition(0);
                         return;
                     }
@@ -787,6 +787,7 @@ namespace MediaController.ViewModels {
                     _slideshowHelper = new SlideshowHelper();
                     CurrentTrack.CurrentPosition.Duration = _slideshowHelper.Duration;
                     CurrentTrack.CurrentPosition.Position = _slideshowHelper.Position;
+                    _slideshowHelper.Start();
                 }
                 OnPropertyChanged("CurrentTrack");
                 UpdatePlayerControls();

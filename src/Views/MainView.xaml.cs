@@ -18,11 +18,35 @@ namespace MediaController.Views
 
         private void renderViewList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            RendererViewModel renderer = renderViewList.SelectedItem as RendererViewModel;
+            ShowPlayer(renderViewList.SelectedItem as RendererViewModel);
+        }
+
+        /// <summary>
+        /// A click on the renderer that is already selected raises no SelectionChanged, so it shows
+        /// the player here.
+        /// </summary>
+        private void RendererItem_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            ListBoxItem item = (ListBoxItem)sender;
+            if (item.IsSelected)
+            {
+                ShowPlayer(item.DataContext as RendererViewModel);
+            }
+        }
+
+        /// <summary>
+        /// The player shows the selected renderer, and is hidden while no renderer is selected.
+        /// </summary>
+        private void ShowPlayer(RendererViewModel renderer)
+        {
             if (renderer != null)
             {
                 Player.Visibility = Visibility.Visible;
                 renderer.OnRendererViewActivated();
+            }
+            else
+            {
+                Player.Visibility = Visibility.Hidden;
             }
         }
 
