@@ -1,11 +1,13 @@
 // Stand-in media server of the stand-in network: a ContentDirectory over one folder. Object "0"
 // is the folder, subfolders are containers, and audio, image and video files are items whose res
-// is an http URL on the stand-in listener, which serves the file.
+// is an http URL on the stand-in listener, which serves the file. Audio and video items take their
+// duration, title, artist and album from the file's tags (TagLibSharp), or keep the file and folder
+// names where a tag is empty or can't be read; a folder and its audio items take the folder's first
+// picture as album art.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
@@ -148,30 +150,69 @@ namespace StandIn
             if (isFolder)
             {
                 entry.Add(new XElement(Dc + "title", title),
-                          new XElement(Upnp + "class", "object.container.storageFolder"));
+                          new XElement(Upnp + "class", "object.container.storageFolder"),
+                          ArtOf(path));
                 return entry;
             }
 
             string mime = MimeTypes[Path.GetExtension(path)];
-            string url = StandInNetwork.BaseUrl + "media/" + string.Join("/", IdOf(path).Substring(2).Split('/').Select(Uri.EscapeDataString));
+            string url = UrlOf(path);
             string kind = mime.Substring(0, mime.IndexOf('/'));
             var res = new XElement(Didl + "res", url,
                 new XAttribute("protocolInfo", "http-get:*:" + mime + ":*"),
                 new XAttribute("size", new FileInfo(path).Length));
-            TimeSpan duration = WavDuration(path);
+            title = Path.GetFileNameWithoutExtension(path);
+            string album = Path.GetFileName(Path.GetDirectoryName(path));
+            string[] artists = new string[0];
+            TimeSpan duration = TimeSpan.Zero;
+            if (kind != "image")
+            {
+                try
+                {
+                    using (TagLib.File media = TagLib.File.Create(path))
+                    {
+                        duration = media.Properties.Duration;
+                        title = string.IsNullOrEmpty(media.Tag.Title) ? title : media.Tag.Title;
+                        album = string.IsNullOrEmpty(media.Tag.Album) ? album : media.Tag.Album;
+                        artists = media.Tag.Performers;
+                    }
+                }
+                catch (TagLib.UnsupportedFormatException)
+                {
+                }
+                catch (TagLib.CorruptFileException)
+                {
+                }
+                catch (IOException)
+                {
+                }
+            }
             if (duration > TimeSpan.Zero)
             {
                 res.Add(new XAttribute("duration", string.Format("{0}.{1:D3}", StandInRenderer.Format(duration), duration.Milliseconds)));
             }
-            entry.Add(new XElement(Dc + "title", Path.GetFileNameWithoutExtension(path)),
+            entry.Add(new XElement(Dc + "title", title),
                       new XElement(Upnp + "class", kind == "audio" ? "object.item.audioItem.musicTrack" : kind == "image" ? "object.item.imageItem.photo" : "object.item.videoItem"),
-                      new XElement(Upnp + "album", Path.GetFileName(Path.GetDirectoryName(path))));
-            if (kind == "image")
-            {
-                entry.Add(new XElement(Upnp + "albumArtURI", url));
-            }
-            entry.Add(res);
+                      new XElement(Upnp + "album", album),
+                      artists.Select(artist => new XElement(Upnp + "artist", artist)),
+                      kind == "image" ? new XElement(Upnp + "albumArtURI", url) : kind == "audio" ? ArtOf(Path.GetDirectoryName(path)) : null,
+                      res);
             return entry;
+        }
+
+        /// <summary>
+        /// The upnp:albumArtURI of the folder's first picture, or null where it holds none.
+        /// </summary>
+        private XElement ArtOf(string folder)
+        {
+            string picture = Children(folder).FirstOrDefault(f => MimeTypes.ContainsKey(Path.GetExtension(f))
+                && MimeTypes[Path.GetExtension(f)].StartsWith("image/") && File.Exists(f));
+            return picture == null ? null : new XElement(Upnp + "albumArtURI", UrlOf(picture));
+        }
+
+        private string UrlOf(string file)
+        {
+            return StandInNetwork.BaseUrl + "media/" + string.Join("/", IdOf(file).Substring(2).Split('/').Select(Uri.EscapeDataString));
         }
 
         private string IdOf(string path)
@@ -207,45 +248,6 @@ namespace StandIn
                 throw StandInNetwork.Error(710, "No such container");
             }
             return path;
-        }
-
-        /// <summary>
-        /// The play time a WAV file's header states: its data size over its byte rate.
-        /// </summary>
-        private static TimeSpan WavDuration(string file)
-        {
-            try
-            {
-                using (var reader = new BinaryReader(File.OpenRead(file)))
-                {
-                    if (Encoding.ASCII.GetString(reader.ReadBytes(4)) != "RIFF" || reader.ReadInt32() < 0
-                        || Encoding.ASCII.GetString(reader.ReadBytes(4)) != "WAVE")
-                    {
-                        return TimeSpan.Zero;
-                    }
-                    int byteRate = 0;
-                    while (reader.BaseStream.Length - reader.BaseStream.Position >= 8)
-                    {
-                        string chunk = Encoding.ASCII.GetString(reader.ReadBytes(4));
-                        int size = reader.ReadInt32();
-                        if (chunk == "fmt " && size >= 12)
-                        {
-                            reader.ReadBytes(8);
-                            byteRate = reader.ReadInt32();
-                            size -= 12;
-                        }
-                        else if (chunk == "data" && byteRate > 0)
-                        {
-                            return TimeSpan.FromSeconds((double)size / byteRate);
-                        }
-                        reader.BaseStream.Seek(size + (size & 1), SeekOrigin.Current);
-                    }
-                }
-            }
-            catch (IOException)
-            {
-            }
-            return TimeSpan.Zero;
         }
     }
 }
