@@ -55,6 +55,12 @@ namespace MediaController
                 key = e.ImeProcessedKey;
             }
 
+            // Only Space and Return are stamped; other keys neither wait nor block them.
+            if (key != Key.Space && key != Key.Return)
+            {
+                return;
+            }
+
             if ((e.Timestamp - lastKeyEvent) < 500)
             {
                 return;
@@ -86,6 +92,12 @@ namespace MediaController
             if (key == Key.ImeProcessed)
             {
                 key = e.ImeProcessedKey;
+            }
+
+            // Only Space and Return are stamped; other keys neither wait nor block them.
+            if (key != Key.Space && key != Key.Return)
+            {
+                return;
             }
 
             if ((e.Timestamp - lastKeyEvent) < 500)
@@ -130,9 +142,16 @@ namespace MediaController
 
         void playListBox_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            // The renderer shown before gives up its subscriptions, so each renderer holds one
+            // while it is shown.
+            RendererViewModel oldRenderer = e.OldValue as RendererViewModel;
+            if (oldRenderer != null)
+            {
+                oldRenderer.PlayList.CollectionChanged -= PlayList_CollectionChanged;
+                oldRenderer.PropertyChanged -= RendererViewModel_PropertyChanged;
+            }
             if (RendererViewModel != null)
             {
-                // A subscription is added each time DataContext changes to a renderer.
                 RendererViewModel.PlayList.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(PlayList_CollectionChanged);
                 RendererViewModel.PropertyChanged += new PropertyChangedEventHandler(RendererViewModel_PropertyChanged);
             }
@@ -218,6 +237,8 @@ namespace MediaController
                     {
                         scrollViewer.ScrollToVerticalOffset(scrollViewer.VerticalOffset - change);
                     }
+                    // Handled, so the scroll viewer doesn't scroll again by its own step.
+                    e.Handled = true;
                 }
             }
         }        

@@ -61,9 +61,8 @@ namespace MediaController
                     using (StreamWriter sw = new StreamWriter(fileName, true))
                     {
 
-                        // WriteLine puts a line break only at the end of each flushed batch, not
-                        // after each message.
-                        sw.WriteLine(data);
+                        // The line breaks come with the messages, so a batch is written as it is.
+                        sw.Write(data);
                     }
                 }
                 catch
@@ -94,37 +93,56 @@ namespace MediaController
 
         public void WriteLine(string message)
         {
-            fNewLine = true;
-            this.WriteEvent(message);
+            // The flag is set and the line ended under the buffer's lock, so another thread's
+            // message can't land between them.
+            lock (localBuffer)
+            {
+                fNewLine = true;
+                this.WriteEvent(message + Environment.NewLine);
+                fNewLine = true;
+            }
         }
 
         public void WriteEvent(string format, params object[] args)
         {
-            this.WriteEvent(String.Format(format, args));
-            // This runs after the write, so it decides whether the next message gets a timestamp,
-            // not this one.
-            fNewLine = format.Contains("\n");
+            lock (localBuffer)
+            {
+                this.WriteEvent(String.Format(format, args));
+                // This runs after the write, so it decides whether the next message gets a
+                // timestamp, not this one.
+                fNewLine = format.Contains("\n");
+            }
         }//WriteEvent
 
         public void WriteEvent(Exception e)
         {
-            fNewLine = true;
-            WriteEvent(e.ToString());
-            // Each inner exception is also logged on its own, even though e.ToString() already
-            // contains it.
-            for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+            lock (localBuffer)
             {
-                WriteEvent(inner.ToString());
+                fNewLine = true;
+                WriteEvent(e.ToString() + Environment.NewLine);
+                // Each inner exception is also logged on its own line, even though e.ToString()
+                // already contains it.
+                for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+                {
+                    fNewLine = true;
+                    WriteEvent(inner.ToString() + Environment.NewLine);
+                }
+                fNewLine = true;
             }
         }
 
         public void WriteEvent(string message, Exception e)
         {
-            fNewLine = true;
-            WriteEvent(String.Format("{0} {1}",message,e.ToString()));
-            for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+            lock (localBuffer)
             {
-                WriteEvent(String.Format("{0} {1}", message, inner.ToString()));
+                fNewLine = true;
+                WriteEvent(String.Format("{0} {1}",message,e.ToString()) + Environment.NewLine);
+                for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
+                {
+                    fNewLine = true;
+                    WriteEvent(String.Format("{0} {1}", message, inner.ToString()) + Environment.NewLine);
+                }
+                fNewLine = true;
             }
         }
     }

@@ -51,8 +51,9 @@ namespace MediaController
 		{
 			try
 			{
-				// The exception is shown by the main view model's error notice; only a failure
-				// inside this handler shows a message box.
+				// The exception is logged and shown by the main view model's error notice; only a
+				// failure inside this handler shows a message box.
+				Global.Current.LogProvider.WriteEvent(e.Exception);
 				MainViewModel vm = App.Current.MainWindow.DataContext as MainViewModel;
 				if (vm != null)
 				{

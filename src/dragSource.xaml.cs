@@ -125,7 +125,7 @@ namespace MediaController
         }
         /// <summary>
         /// Sets up the handlers and the preview, then blocks inside DoDragDrop until the drop or
-        /// cancel; everything after that call is cleanup.
+        /// cancel; the inner finally is the cleanup, and runs too when the drag throws.
         /// </summary>
         private void StartDragInProcAdorner(System.Windows.Input.MouseEventArgs e)
         {
@@ -154,49 +154,56 @@ namespace MediaController
                 QueryContinueDragEventHandler queryhandler = new QueryContinueDragEventHandler(DragScope_QueryContinueDrag);
                 DragScope.QueryContinueDrag += queryhandler;
 
+                try
+                {
+                    // Hit-tests at the press point, not the current mouse position, so the dragged
+                    // item is the one pressed even if the mouse has moved off it.
+                    HitTestResult r = VisualTreeHelper.HitTest(this, _startPoint);
+                    FrameworkElement found = Helper.FindParent((FrameworkElement)r.VisualHit, new Type[]{ typeof(AlbumListItemView),
+                        typeof(TrackListItemView),
+                        typeof(PlayListListItemView),
+                    typeof(ImageListItemView)});
 
-                // Hit-tests at the press point, not the current mouse position, so the dragged
-                // item is the one pressed even if the mouse has moved off it.
-                HitTestResult r = VisualTreeHelper.HitTest(this, _startPoint);
-                FrameworkElement found = Helper.FindParent((FrameworkElement)r.VisualHit, new Type[]{ typeof(AlbumListItemView),
-                    typeof(TrackListItemView),
-                    typeof(PlayListListItemView),
-                typeof(ImageListItemView)});
+                    FrameworkElement vSource = Helper.FindParent((FrameworkElement)r.VisualHit, typeof(dragSource));
+                        // Publishes the library container in the control's Tag as the drag source that
+                        // drop targets can read.
+                        GenericSingleton<Global>.Current.DragAndDropSource = (vSource.Tag as MediaController.Models.LibraryContainer);
 
-                FrameworkElement vSource = Helper.FindParent((FrameworkElement)r.VisualHit, typeof(dragSource));
-                    // Publishes the library container in the control's Tag as the drag source that
-                    // drop targets can read.
-                    GenericSingleton<Global>.Current.DragAndDropSource = (vSource.Tag as MediaController.Models.LibraryContainer);
-
-                // The preview is drawn at half opacity over the whole scope.
-                _adorner = new DragAdorner(DragScope, found, true, 0.5);
-                // Where the mouse sits inside the item, so the preview keeps that offset instead
-                // of jumping its corner to the cursor.
-                _adornerStartPoint = e.GetPosition(found);
-                _layer = AdornerLayer.GetAdornerLayer(DragScope);
-                _layer.Add(_adorner);
-                IsDragging = true;
-                _dragHasLeftScope = false;
+                    // The preview is drawn at half opacity over the whole scope.
+                    _adorner = new DragAdorner(DragScope, found, true, 0.5);
+                    // Where the mouse sits inside the item, so the preview keeps that offset instead
+                    // of jumping its corner to the cursor.
+                    _adornerStartPoint = e.GetPosition(found);
+                    _layer = AdornerLayer.GetAdornerLayer(DragScope);
+                    _layer.Add(_adorner);
+                    IsDragging = true;
+                    _dragHasLeftScope = false;
                 
-                // Carries only an empty text payload; the real data goes through the global
-                // DragAndDropSource.
-                DataObject data = new DataObject(DataFormats.Text.ToString(), "");
-                DragDrop.DoDragDrop(DragSource, data, DragDropEffects.Move);
+                    // Carries only an empty text payload; the real data goes through the global
+                    // DragAndDropSource.
+                    DataObject data = new DataObject(DataFormats.Text.ToString(), "");
+                    DragDrop.DoDragDrop(DragSource, data, DragDropEffects.Move);
+                }
+                finally
+                {
+                    // here we've either ended or aborted the drag operation, or its setup threw
 
-                // here we've either ended or aborted the drag operation
+                    // restore old values
+                    DragScope.AllowDrop = dragScopeAllowDrop;
 
-                // restore old values
-                DragScope.AllowDrop = dragScopeAllowDrop;
+                    // Remove our DragAdorner
+                    if (_adorner != null)
+                    {
+                        AdornerLayer.GetAdornerLayer(DragScope).Remove(_adorner);
+                        _adorner = null;
+                    }
 
-                // Remove our DragAdorner
-                AdornerLayer.GetAdornerLayer(DragScope).Remove(_adorner);
-                _adorner = null;
-
-                // Remove handler for Dragging over whole window
-                DragSource.GiveFeedback -= feedbackhandler;
-                DragScope.DragLeave -= dragleavehandler;
-                DragScope.QueryContinueDrag -= queryhandler;
-                DragScope.PreviewDragOver -= draghandler;
+                    // Remove handler for Dragging over whole window
+                    DragSource.GiveFeedback -= feedbackhandler;
+                    DragScope.DragLeave -= dragleavehandler;
+                    DragScope.QueryContinueDrag -= queryhandler;
+                    DragScope.PreviewDragOver -= draghandler;
+                }
             }
             finally
             {

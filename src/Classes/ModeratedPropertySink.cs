@@ -64,8 +64,9 @@ namespace MediaController.Classes
         public void SetValue(T val)
         {
             // A value equal to the pending one is ignored, so repeats don't restart the delay.
-            // Before any change the pending value is default(T) or Reset's second argument.
-            if (val == null && _value == null || val != null && val.Equals(_newValue))
+            // Before any change the pending value is default(T) or Reset's second argument. A null
+            // is ignored only when neither the current nor the pending value differs from it.
+            if (val == null && _value == null && _newValue == null || val != null && val.Equals(_newValue))
                 return;
 
             // The first value is published at once, with no delay.

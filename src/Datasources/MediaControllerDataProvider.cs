@@ -389,7 +389,7 @@ namespace MediaController.Datasources
         }
 
         /// <summary>
-        /// The type string must match the one passed to Find, because CancelFind is keyed on it.
+        /// Cancels every find that this finder started, whatever the type string.
         /// </summary>
         public void CancelFindServers()
         {
@@ -398,7 +398,7 @@ namespace MediaController.Datasources
         }
 
         /// <summary>
-        /// The type string must match the one passed to Find, because CancelFind is keyed on it.
+        /// Cancels every find that this finder started, whatever the type string.
         /// </summary>
         public void CancelFindRenderers()
         {

@@ -280,15 +280,19 @@ namespace MediaController.Datasources
 
             try
             {
-                var myKey = rk.OpenSubKey(myKeyName32);
-                admitNativeInfo = myKey.GetValue(myVal).ToString();
+                using (var myKey = rk.OpenSubKey(myKeyName32))
+                {
+                    admitNativeInfo = myKey.GetValue(myVal).ToString();
+                }
             }
             catch
             {
                 try
                 {
-                    var myKey = rk.OpenSubKey(myKeyName64);
-                    admitNativeInfo = myKey.GetValue(myVal).ToString();
+                    using (var myKey = rk.OpenSubKey(myKeyName64))
+                    {
+                        admitNativeInfo = myKey.GetValue(myVal).ToString();
+                    }
                 }
                 catch
                 {
@@ -691,9 +695,18 @@ namespace MediaController.Datasources
 
             // The ratio is truncated to one decimal. 1920x1080 and 1280x720 both give 1.7, so the
             // larger area wins. 720x480 gives 1.5 and sorts after both. The division is in double,
-            // so a zero height gives Infinity or NaN instead of throwing.
+            // so a zero height gives Infinity or NaN instead of throwing. NaN comes only from a
+            // resource with no size (0x0), which sorts after every sized one.
             var aRatio = Math.Truncate((double)a.Size.Width / a.Size.Height * 10) / 10;
             var bRatio = Math.Truncate((double)b.Size.Width / b.Size.Height * 10) / 10;
+            if (double.IsNaN(aRatio))
+            {
+                aRatio = -1;
+            }
+            if (double.IsNaN(bRatio))
+            {
+                bRatio = -1;
+            }
             if (aRatio == bRatio)
             {
                 if (a.Size.Height * a.Size.Width >= b.Size.Height * b.Size.Width)

@@ -62,7 +62,7 @@ namespace MediaController.Datasources
 						{
 							m_serverFinder.CancelAsyncFind(id);
 						}
-						else if (type.Equals("urn:schemas-upnp-org:device:MediaRenderer:1"))
+						else
 						{
 							m_serverFinder.CancelAsyncFind(id);
 						}
@@ -149,9 +149,14 @@ namespace MediaController.Datasources
 			{
 				if (disposing)
 				{
+					// Every find still recorded is cancelled, so none reports after this.
 					if (m_serverFinder != null)
 					{
-						m_serverFinder.CancelAsyncFind(m_lFind);
+						foreach (var id in m_lFindList)
+						{
+							m_serverFinder.CancelAsyncFind(id);
+						}
+						m_lFindList.Clear();
 					}
 
 					deviceAddedCallback      = null;
@@ -193,7 +198,7 @@ namespace MediaController.Datasources
 			if (Application.Current != null)
 			if (Application.Current.Dispatcher.CheckAccess())
 			{
-				deviceAddedCallback.Invoke(lFindData, pDevice, ref pguidInterface);
+				if (deviceAddedCallback != null) deviceAddedCallback.Invoke(lFindData, pDevice, ref pguidInterface);
 			}
 			else
 			{

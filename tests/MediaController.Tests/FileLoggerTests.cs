@@ -13,6 +13,7 @@ namespace MediaController.Tests
             settings.LoggingEnabled = enabled;
             var logger = new FileLogger(settings);
             logger.WriteLine("renderer added");
+            logger.WriteLine("server added");
             logger.WriteEvent(new InvalidOperationException("lost"));
 
             for (int i = 0; i < (enabled ? 50 : 10); i++)
@@ -31,7 +32,8 @@ namespace MediaController.Tests
         public void WritesItsFileOnlyWhenLoggingIsEnabled()
         {
             string log = LogOf(true);
-            Assert.Contains("renderer added", log);
+            Assert.Contains("\trenderer added" + Environment.NewLine, log);
+            Assert.Contains("\tserver added" + Environment.NewLine, log);
             Assert.Contains("System.InvalidOperationException: lost", log);
 
             Assert.Null(LogOf(false));

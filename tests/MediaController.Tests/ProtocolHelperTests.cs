@@ -61,15 +61,16 @@ namespace MediaController.Tests
         }
 
         [Fact]
-        public void PicturesSortHttpFirst_ThenWiderRatio_ThenLargerArea()
+        public void PicturesSortHttpFirst_ThenWiderRatio_ThenLargerArea_UnsizedLast()
         {
             Resolution streamed = Res("rtsp-rtp-udp:*:image/jpeg:*", 0, 4000, 3000);
             Resolution small = Res("http-get:*:image/jpeg:*", 0, 1280, 720);
             Resolution large = Res("http-get:*:image/jpeg:*", 0, 1920, 1080);
             Resolution square = Res("http-get:*:image/jpeg:*", 0, 2000, 2000);
+            Resolution unsized = Res("http-get:*:image/jpeg:*");
 
-            Assert.Equal(new[] { large, small, square, streamed },
-                Matches("http-get:*:image/jpeg:*,rtsp-rtp-udp:*:image/jpeg:*", false, streamed, square, small, large));
+            Assert.Equal(new[] { large, small, square, unsized, streamed },
+                Matches("http-get:*:image/jpeg:*,rtsp-rtp-udp:*:image/jpeg:*", false, streamed, square, small, large, unsized));
         }
     }
 }
