@@ -84,7 +84,8 @@ namespace MediaController
                         localBuffer.AppendFormat("{0:yyyy-MM-dd HH:mm:ss.fff}\t", DateTime.Now);
                     }
                     localBuffer.AppendFormat("{0}", message);
-                    fNewLine = false;
+                    // A message that ends its line lets the next one start with a timestamp.
+                    fNewLine = message.EndsWith("\n");
                 }
 
                 evtWrite.Set();
@@ -99,7 +100,6 @@ namespace MediaController
             {
                 fNewLine = true;
                 this.WriteEvent(message + Environment.NewLine);
-                fNewLine = true;
             }
         }
 
@@ -124,10 +124,8 @@ namespace MediaController
                 // already contains it.
                 for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
                 {
-                    fNewLine = true;
                     WriteEvent(inner.ToString() + Environment.NewLine);
                 }
-                fNewLine = true;
             }
         }
 
@@ -139,10 +137,8 @@ namespace MediaController
                 WriteEvent(String.Format("{0} {1}",message,e.ToString()) + Environment.NewLine);
                 for (Exception inner = e.InnerException; inner != null; inner = inner.InnerException)
                 {
-                    fNewLine = true;
                     WriteEvent(String.Format("{0} {1}", message, inner.ToString()) + Environment.NewLine);
                 }
-                fNewLine = true;
             }
         }
     }

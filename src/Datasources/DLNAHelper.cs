@@ -34,7 +34,7 @@ namespace MediaController.Datasources
 		}
 
 		// Escapes backslashes and quotes so the text stays inside the quoted search value.
-		private static string EscapeSearchText(string text)
+		internal static string EscapeSearchText(string text)
 		{
 			if (text == null)
 			{

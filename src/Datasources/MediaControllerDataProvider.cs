@@ -795,8 +795,8 @@ namespace MediaController.Datasources
 
         /// <summary>
         /// Searches under lc, 200 results per request. The field searched depends on the
-        /// container's SearchKey: album, artist, or by default title. The search text is inserted
-        /// into the quotes as given.
+        /// container's SearchKey: album, artist, or by default title. The search text goes into
+        /// the quotes with its backslashes and quotes escaped.
         /// </summary>
         [System.STAThread()]
         public List<LibraryContainer> GetContainers(Server server, LibraryContainer lc, string searchText)
@@ -810,6 +810,7 @@ namespace MediaController.Datasources
             {
                 dir = GetContentDirectory(server);
                 string result = "";
+                searchText = DLNAHelper.EscapeSearchText(searchText);
                 string searchExpression = String.Format("dc:title contains \"{0}\"", searchText);
                 ContainerInfo info = ContainerValidator.FromServer(server.InternalDevice).GetContainer(lc.ID);
                 switch (info.SearchKey)
@@ -1056,8 +1057,9 @@ namespace MediaController.Datasources
                         return l;
                     }
 
+                    // An empty reply ends the loop, and what was gathered is still sorted.
                     if (nCount == 0)
-                        return l;
+                        break;
 
                     // A full page means the request is satisfied. Otherwise the window moves
                     // forward by what arrived.
@@ -1169,6 +1171,7 @@ namespace MediaController.Datasources
                 dir = GetContentDirectory(server);
 
                 string strResult = "";
+                searchText = DLNAHelper.EscapeSearchText(searchText);
                 string searchExpression = String.Format("dc:title contains \"{0}\"", searchText);
                 ContainerInfo info = ContainerValidator.FromServer(server.InternalDevice).GetContainer(lc.ID);
                 switch(info.SearchKey)

@@ -362,8 +362,10 @@ namespace MediaController.Datasources
                 if (state == PlayState.Play || state == PlayState.Pause)
                 {
                     transport.GetPositionInfo((uint)transportInstanceId, ref u4TrackNumber, ref pbstrRelTime, ref pbstrTrackDuration, ref pbstrTrackMetaData, ref pbstrAbsTime, ref pbstrTrackURI, ref pi4AbsCount, ref pi4RelCount);
-                    // A zero relative time is replaced by currentTrackDuration. A parse failure is
-                    // caught below and gives a zero position.
+                    // The strings come back in the toolkit's order (TrackDuration, TrackMetaData,
+                    // TrackURI, RelTime, AbsTime), so pbstrRelTime holds the track duration and
+                    // pbstrAbsTime the relative time. A zero duration is replaced by
+                    // currentTrackDuration. A parse failure is caught below and gives a zero position.
                     TimeSpan timeSpan = TimeSpan.Parse(pbstrRelTime);
                     if (timeSpan.TotalSeconds == 0)
                     {
@@ -392,12 +394,13 @@ namespace MediaController.Datasources
                 var token = tcpClient.BeginConnect(uri.Host, uri.Port, null, null);
                 // This waits up to 6000 ms for a TCP connection to the host and port of the device
                 // description URL. The renderer counts as reachable only if the connection
-                // completes within that time.
+                // completes within that time and succeeds; EndConnect throws for a refused one.
                 bool success = token.AsyncWaitHandle.WaitOne(6000);
                 if (!success || !token.IsCompleted)
                 {
                     throw new StandardErrorException(StandardError.Play);
                 }
+                tcpClient.EndConnect(token);
             }
             catch (Exception)
             {
@@ -888,7 +891,7 @@ namespace MediaController.Datasources
                 this.transportState.Reset(this.currentState, this.currentState);
                 this.EventProvider.Update("TransportState", this.currentState);
                 this.transportActions.Reset("INIT_NONE_ACTIONS", "INIT_NONE_ACTIONS");
-                this.EventProvider.Update("TransportActions", "INIT_NONE_ACTIONS");
+                this.EventProvider.Update("CurrentTransportActions", "INIT_NONE_ACTIONS");
                 fEventsAttached = true;
             }
         }

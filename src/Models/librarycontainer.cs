@@ -162,8 +162,8 @@ namespace MediaController.Models
 
         private bool loaded = false;
         /// <summary>
-        /// Loads this object's own metadata once. If anything after the browse throws, loaded stays
-        /// false and a later call tries again.
+        /// Loads this object's own metadata once. If the browse fails or anything after it throws,
+        /// loaded stays false and a later call tries again.
         /// </summary>
         public void FinishLoad()
         {
@@ -196,6 +196,8 @@ namespace MediaController.Models
                 }
                 catch (COMException comEx)
                 {
+                    // Nothing was read, so InternalObject and Metadata keep what they had.
+                    return;
                 }
 
                 // The standard DIDL-Lite, upnp and Dublin Core namespace URIs end in a slash; a
@@ -236,6 +238,14 @@ namespace MediaController.Models
             }
             catch (Exception ex)
             {
+            }
+            finally
+            {
+                // The directory serves this one browse, so it is released on every path.
+                if (dir != null && Marshal.IsComObject(dir))
+                {
+                    Marshal.ReleaseComObject(dir);
+                }
             }
         }
 
@@ -283,13 +293,13 @@ namespace MediaController.Models
 
         public LibraryContainer()
         {
-            ++NumItems;
+            System.Threading.Interlocked.Increment(ref NumItems);
         }
 
         ~LibraryContainer()
         {
             Dispose(false);
-            --NumItems;
+            System.Threading.Interlocked.Decrement(ref NumItems);
         }
         #endregion
 

@@ -206,7 +206,7 @@ namespace MediaController.ViewModels
         public LibraryContainerViewModel(LibraryContainer	libraryContainer)
         {
             _LibraryContainer = libraryContainer;
-            NumItems++;
+            Interlocked.Increment(ref NumItems);
         }
 
         /// <summary>
@@ -214,6 +214,8 @@ namespace MediaController.ViewModels
         /// </summary>
         static LibraryContainerViewModel()
         {
+            // Created before the thread starts, so an Icon read can signal it at once.
+            evtImageUpdate = new System.Threading.AutoResetEvent(false);
             thImageUpdate = new System.Threading.Thread(ImageUpdateProcessingThread);
             thImageUpdate.Start();
         }
@@ -232,7 +234,7 @@ namespace MediaController.ViewModels
 
         ~LibraryContainerViewModel()
         {
-            NumItems--;
+            Interlocked.Decrement(ref NumItems);
         }
 
         public BitmapImage Icon
@@ -280,13 +282,12 @@ namespace MediaController.ViewModels
         {
             System.Threading.Thread.CurrentThread.IsBackground = true;
             System.Threading.Thread.CurrentThread.Priority = System.Threading.ThreadPriority.BelowNormal;
-            evtImageUpdate = new System.Threading.AutoResetEvent(false);
             ContentDirectoryClass dir = null;
             IUPnPDevice internalDevice = null;
             while (true)
             {
                 // Any exception ends the current pass without stopping the loop; the thread then
-                // waits for the next signal.
+                // signals itself, so the requests still queued are served.
                 try
                 {
                     // Blocks until an Icon read signals. If the queue is empty on waking, it goes
@@ -314,6 +315,9 @@ namespace MediaController.ViewModels
                                 if (!tr.IsAlive)
                                     continue;
                                 lc = tr.Target;
+                                // Collected since the IsAlive check.
+                                if (lc == null)
+                                    continue;
                             }
 
                             // The content directory is re-created only when the server differs
@@ -351,6 +355,7 @@ namespace MediaController.ViewModels
                 }
                 catch
                 {
+                    evtImageUpdate.Set();
                 }
             }
         }
@@ -379,8 +384,17 @@ namespace MediaController.ViewModels
                 artUri = Uri.UriSchemeHttp + "://" + lc._LibraryContainer.Server.IPAddress.ToString() + artUri;
             }
 
-            finalImage.UriSource = new Uri(artUri);
+            Uri uri;
+            // A malformed art URI keeps the placeholder.
+            if (!Uri.TryCreate(artUri, UriKind.Absolute, out uri))
+            {
+                return;
+            }
+            finalImage.UriSource = uri;
             finalImage.DownloadCompleted += lc.OnImageUpdated;
+            // A failed download or decode shuts the loop down too, so the thread exits.
+            finalImage.DownloadFailed += (s, e) => System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeShutdown();
+            finalImage.DecodeFailed += (s, e) => System.Windows.Threading.Dispatcher.CurrentDispatcher.InvokeShutdown();
             finalImage.EndInit();
             // Keeps this thread pumping so DownloadCompleted can be raised. OnImageUpdated shuts
             // the loop down.

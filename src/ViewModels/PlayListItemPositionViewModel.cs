@@ -30,6 +30,7 @@ namespace MediaController.ViewModels
                     _PlayListItemPosition.Duration = value;
                     CalculatePosition();
                     OnPropertyChanged(nameof(Duration));
+                    OnPropertyChanged(nameof(PositionView));
                 }
             }
         }

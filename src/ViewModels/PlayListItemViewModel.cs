@@ -136,7 +136,13 @@ namespace MediaController.ViewModels
 				{
 					if (!String.IsNullOrEmpty(_PlayListItem.ArtUri))
 					{
-						return img = new BitmapImage(new Uri(_PlayListItem.ArtUri));
+						// A server-relative path is completed as the loader below does it.
+						string uri = _PlayListItem.ArtUri;
+						if (!(uri.StartsWith(Uri.UriSchemeHttp)))
+						{
+							uri = Uri.UriSchemeHttp + "://" + _PlayListItem.DataItem.Server.IPAddress.ToString() + uri;
+						}
+						return img = new BitmapImage(new Uri(uri));
 					}
 					else
 					{
@@ -317,6 +323,8 @@ namespace MediaController.ViewModels
 				}
 				catch
 				{
+					// The failed item is off the stack; waking again serves the rest.
+					evtImageUpdate.Set();
 				}
 			}
 		}

@@ -411,7 +411,7 @@ namespace MediaController.ViewModels {
         /// </summary>
         public bool CanSetVolume {
             get {
-                if (!IsOnHold && CurrentState != PlayState.Play && CurrentState != PlayState.Pause)
+                if (IsOnHold || CurrentState != PlayState.Play && CurrentState != PlayState.Pause)
                     return false;
 
                 if (_supportsSetVolume == null) {
@@ -1252,8 +1252,8 @@ namespace MediaController.ViewModels {
         /// <summary>
         /// After a removal the loop does not advance, because the next item has shifted into the
         /// same slot. Removing the current track only marks the state Stopped locally; no stop is
-        /// sent to the device. The index is reset to -1 through the field only when the list
-        /// empties.
+        /// sent to the device. The index, set through the field, follows the current item, wraps to
+        /// 0 when nothing is left from it on, and is -1 once the list empties.
         /// </summary>
         public void RemoveServerMedia(Server server) {
             int startAt = 0;
@@ -1266,6 +1266,10 @@ namespace MediaController.ViewModels {
                     if (current.CurrentTrack == true) {
                         CurrentState = PlayState.Stopped;
                     }
+                    // An item before the current one shifts the current index back by one.
+                    if (startAt < _currentIndex) {
+                        _currentIndex -= 1;
+                    }
 
                     PlayList.Remove(current);
                     continue;
@@ -1276,6 +1280,10 @@ namespace MediaController.ViewModels {
 
             if (PlayList.Count <= 0) {
                 _currentIndex = -1;
+            } else if (_currentIndex >= PlayList.Count) {
+                // The current track was removed with everything after it; as in
+                // OnRemoveItemCommand, the index wraps to 0.
+                _currentIndex = 0;
             }
 
             OnPropertyChanged("PlayList");
@@ -1604,6 +1612,9 @@ namespace MediaController.ViewModels {
                     }
                     StopAllTimer();
                     _isTimerGetPlayStateStopped = false;
+                    // The renderer may outlive this view model, so its events no longer reach it.
+                    _renderer.InvokeActionFinishedDelegate -= InvokeActionFinished;
+                    _renderer.StateChanged -= Renderer_StateChanged;
                 }
                 disposed = true;
             }
