@@ -365,7 +365,8 @@ namespace MediaController.Datasources
                     // The strings come back in the toolkit's order (TrackDuration, TrackMetaData,
                     // TrackURI, RelTime, AbsTime), so pbstrRelTime holds the track duration and
                     // pbstrAbsTime the relative time. A zero duration is replaced by
-                    // currentTrackDuration. A parse failure is caught below and gives a zero position.
+                    // currentTrackDuration. A parse failure is caught below and gives a zero
+                    // position.
                     TimeSpan timeSpan = TimeSpan.Parse(pbstrRelTime);
                     if (timeSpan.TotalSeconds == 0)
                     {
