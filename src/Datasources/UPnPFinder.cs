@@ -57,15 +57,7 @@ namespace MediaController.Datasources
 				{
 					foreach (var id in m_lFindList)
 					{
-
-						if (type.Equals("urn:schemas-upnp-org:device:MediaServer:1"))
-						{
-							m_serverFinder.CancelAsyncFind(id);
-						}
-						else
-						{
-							m_serverFinder.CancelAsyncFind(id);
-						}
+						m_serverFinder.CancelAsyncFind(id);
 					}
 					m_lFindList.Clear();
 				}
@@ -149,15 +141,9 @@ namespace MediaController.Datasources
 			{
 				if (disposing)
 				{
-					// Every find still recorded is cancelled, so none reports after this.
-					if (m_serverFinder != null)
-					{
-						foreach (var id in m_lFindList)
-						{
-							m_serverFinder.CancelAsyncFind(id);
-						}
-						m_lFindList.Clear();
-					}
+					// Every find still recorded is cancelled, so none reports after this; the
+					// type is not needed for that.
+					CancelFind(null);
 
 					deviceAddedCallback      = null;
 					deviceRemovedCallback    = null;
