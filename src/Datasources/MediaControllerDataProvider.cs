@@ -200,7 +200,7 @@ namespace MediaController.Datasources
         /// <summary>
         /// Creates the renderer's controller if needed. Play runs only when both the renderer and
         /// the item's server are currently discovered. Otherwise it returns an InvokeResult with
-        /// code -1.
+        /// code FAILED.
         /// </summary>
         public InvokeResult Play(Renderer renderer, PlayListItem item)
         {
@@ -219,7 +219,7 @@ namespace MediaController.Datasources
                                                 item);
             }
 
-            return InvokeResult.GetNewInstance(-1, null);
+            return InvokeResult.GetNewInstance(InvokeResult.FAILED, null);
         }
 
         /// <summary>

@@ -589,8 +589,8 @@ namespace MediaController.Datasources
 
 
         /// <summary>
-        /// The result code is 0 with the item's GUID when Play succeeded directly. It is -2 when a
-        /// retry timer has taken over and will report later, and -1 on failure.
+        /// The result code is OK with the item's GUID when Play succeeded directly. It is Delay when
+        /// a retry timer has taken over and will report later, and FAILED on failure.
         /// </summary>
         public InvokeResult Play(UPNPAVTOOLKITlib.IUPnPDevice renderer, IPAddress associatedIP, UPNPAVTOOLKITlib.IUPnPDevice server, PlayListItem item)
         {
@@ -609,7 +609,7 @@ namespace MediaController.Datasources
             catch
             {
                 LogProvider.WriteEvent("\nRendererControll::Play() return flag_0");
-                return InvokeResult.GetNewInstance(-1, null);
+                return InvokeResult.GetNewInstance(InvokeResult.FAILED, null);
             }
 
             if (!isInit)
@@ -620,7 +620,7 @@ namespace MediaController.Datasources
             if (!isInit)
             {
                 LogProvider.WriteEvent("\nRendererControll::Play() return flag_1");
-                return InvokeResult.GetNewInstance(-1, null);
+                return InvokeResult.GetNewInstance(InvokeResult.FAILED, null);
             }
 
             try
@@ -631,9 +631,9 @@ namespace MediaController.Datasources
                 {
                     if (!this.Resume(renderer, server, item))
                     {
-                        return InvokeResult.GetNewInstance(-1, null);
+                        return InvokeResult.GetNewInstance(InvokeResult.FAILED, null);
                     }
-                    return InvokeResult.GetNewInstance(0, TryPlay_PlayListItem.GUID);
+                    return InvokeResult.GetNewInstance(InvokeResult.OK, TryPlay_PlayListItem.GUID);
                 }
                 else
                 {
@@ -808,7 +808,7 @@ namespace MediaController.Datasources
                             StartTimerToCallSetAVTransportURI();
                             // From here the timer retries SetAVTransportURI and then Play. The
                             // caller gets -2 and learns the outcome through InvokeActionFinished.
-                            return InvokeResult.GetNewInstance(-2, null);
+                            return InvokeResult.GetNewInstance(InvokeResult.Delay, null);
                         }
                         #endregion
 
@@ -817,13 +817,13 @@ namespace MediaController.Datasources
                         {
                             transport.Play((uint)this.transportInstanceId, "1");
                             LogProvider.WriteEvent("\nDirect call Play succeeded\n");
-                            return InvokeResult.GetNewInstance(0, TryPlay_PlayListItem.GUID);
+                            return InvokeResult.GetNewInstance(InvokeResult.OK, TryPlay_PlayListItem.GUID);
                         }
                         catch
                         {
                             // A failed direct Play is retried by the timer every 0.5 s.
                             StartTimerToCallPlay();
-                            return InvokeResult.GetNewInstance(-2, null);
+                            return InvokeResult.GetNewInstance(InvokeResult.Delay, null);
                         }
                         #endregion
 
@@ -840,7 +840,7 @@ namespace MediaController.Datasources
             }
 
             LogProvider.WriteEvent("\nRendererControll::Play() return flag_4");
-            return InvokeResult.GetNewInstance(-1, null);
+            return InvokeResult.GetNewInstance(InvokeResult.FAILED, null);
          }
         #endregion
 

@@ -682,9 +682,9 @@ namespace MediaController.ViewModels {
 
         /// <summary>
         /// Acts as a toggle: while playing it pauses; while stopped or paused it plays.
-        /// Transitioning is excluded through CanPlay. An iResult of 0 is an immediate success and
-        /// -1 a failure. Any other value leaves the state Transitioning until InvokeActionFinished
-        /// reports the outcome or the 30-second guard fires.
+        /// Transitioning is excluded through CanPlay. An iResult of OK is an immediate success and
+        /// FAILED a failure. Any other value leaves the state Transitioning until
+        /// InvokeActionFinished reports the outcome or the 30-second guard fires.
         /// </summary>
         protected void OnPlay() {
             // When nothing can be played, the selection falls back to the last index that played
@@ -704,9 +704,9 @@ namespace MediaController.ViewModels {
                 OnPropertyChanged("PlayButton");
 
                 InvokeResult ir = _dataProvider.Play(DataItem, CurrentTrack.DataItem);
-                if (ir.iResult == 0) {
+                if (ir.iResult == InvokeResult.OK) {
                     PlaySucceeded(ir.sResult);
-                } else if (ir.iResult == -1) {
+                } else if (ir.iResult == InvokeResult.FAILED) {
                     PlayFailed();
                 }
             }
@@ -801,9 +801,9 @@ namespace MediaController.ViewModels {
             OnPropertyChanged("PlayButton");
 
             int result = _dataProvider.Play(DataItem, CurrentTrack.DataItem).iResult;
-            if (result == -1) {
+            if (result == InvokeResult.FAILED) {
                 PlayFailed();
-            } else if (result == 0) {
+            } else if (result == InvokeResult.OK) {
                 PlaySucceeded(CurrentTrack.DataItem.GUID);
             }
         }
