@@ -37,7 +37,7 @@ namespace MediaController.Classes
             get { return _value; }
         }
         // For debugging 
-        public T NewVelue
+        public T NewValue
         {
             get { return _newValue; }
         }

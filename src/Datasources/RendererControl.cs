@@ -295,7 +295,7 @@ namespace MediaController.Datasources
 
                     if (currentState.Equals("PAUSED_PLAYBACK"))
                     {
-                        if (transportActions.NewVelue.Contains("Play")
+                        if (transportActions.NewValue.Contains("Play")
                             || currentActions.Equals("INIT_NONE_ACTIONS"))
                         {
                             return true;
