@@ -147,7 +147,7 @@ namespace MediaController
                 DragScope.AllowDrop = true;
                 GiveFeedbackEventHandler feedbackhandler = new GiveFeedbackEventHandler(DragSource_GiveFeedback);
                 DragSource.GiveFeedback += feedbackhandler;
-                DragEventHandler draghandler = new DragEventHandler(Window1_DragOver);
+                DragEventHandler draghandler = new DragEventHandler(DragScope_PreviewDragOver);
                 DragScope.PreviewDragOver += draghandler;
                 DragEventHandler dragleavehandler = new DragEventHandler(DragScope_DragLeave);
                 DragScope.DragLeave += dragleavehandler;
@@ -215,13 +215,13 @@ namespace MediaController
                 this.MainViewModel.IsDrag = Visibility.Hidden;
             }
         }
-        private void Window1_DragOver(object sender, DragEventArgs args)
+        private void DragScope_PreviewDragOver(object sender, DragEventArgs args)
         {
             if (_adorner != null)
             {
                 // Example: cursor at (300,200) in the scope, grabbed at (20,10) inside the item,
                 // gives offsets (280,190).
-                _adorner.LeftOffset = args.GetPosition(this.DragScope).X - _adornerStartPoint.X; ;
+                _adorner.LeftOffset = args.GetPosition(this.DragScope).X - _adornerStartPoint.X;
                 _adorner.TopOffset = args.GetPosition(this.DragScope).Y - _adornerStartPoint.Y;
             }
         }
