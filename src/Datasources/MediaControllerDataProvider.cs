@@ -1434,19 +1434,19 @@ namespace MediaController.Datasources
                     bool fValid = false;
                     if (pDevice.Services.Count > 0)
                     {
-                        bool fAVTransport = false, fRcontrolller = false, fConnectionMgr = false;
+                        bool fAVTransport = false, fRenderingControl = false, fConnectionMgr = false;
                         foreach (IUPnPService pService in pDevice.Services)
                         {
                             if (pService.ServiceTypeIdentifier.Equals("urn:schemas-upnp-org:service:AVTransport:1"))
                                 fAVTransport = true;
                             if (pService.ServiceTypeIdentifier.Equals("urn:schemas-upnp-org:service:RenderingControl:1"))
-                                fRcontrolller = true;
+                                fRenderingControl = true;
                             if (pService.ServiceTypeIdentifier.Equals("urn:schemas-upnp-org:service:ConnectionManager:1"))
                                 fConnectionMgr = true;
                         }
                         // All three services must be present. For example, a device offering only
                         // AVTransport and RenderingControl is rejected.
-                        fValid = (fAVTransport & fRcontrolller & fConnectionMgr);
+                        fValid = (fAVTransport & fRenderingControl & fConnectionMgr);
                     }
 
                     // The count is checked again because the service scan runs between the first
