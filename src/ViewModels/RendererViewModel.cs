@@ -566,7 +566,7 @@ namespace MediaController.ViewModels {
         protected void OnRemoveItemCommand(string number, bool isTryToPlayNext) {
             PlayListItemViewModel current = PlayList.First(p => p.Number.Equals(number));
 
-            bool flag = false;
+            bool playNext = false;
             //Remove the playing one, then can't find notifications after closing, so startup the next one. 
             if (isTryToPlayNext) {
                 if (CurrentState == PlayState.Play || CurrentState == PlayState.Pause) {
@@ -581,7 +581,7 @@ namespace MediaController.ViewModels {
                         if (CurrentTrack.IsPictureTrack) {
                             _slideshowHelper.Stop();
                         }
-                        flag = true;
+                        playNext = true;
                     }
                 }
             }
@@ -602,7 +602,7 @@ namespace MediaController.ViewModels {
             }
 
             //Play next!
-            if (flag)
+            if (playNext)
                 OnPlay();
 
             if (CurrentTrack != null) {
