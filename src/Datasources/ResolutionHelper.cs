@@ -83,7 +83,7 @@ namespace MediaController.Datasources
 				// Replace refID data with the actual URL value.
 				XmlNamespaceManager ns = new XmlNamespaceManager(new NameTable());
 				ns.AddNamespace("def", "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/");
-				XNamespace nsdef = (XNamespace)"urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
+				XNamespace nsdef = "urn:schemas-upnp-org:metadata-1-0/DIDL-Lite/";
 				// Only the first item under the root loses its refID, but the XPath below reaches
 				// res elements of every item.
 				XElement item = result.Root.Element(nsdef + "item");
