@@ -35,7 +35,6 @@ namespace MediaController.Datasources
 		/// </summary>
 		private IUPnPDeviceFinder m_serverFinder = null;
 
-		private int m_lFind;
 		private UPnPDeviceRemoved deviceRemovedCallback;
 		private UPnPDeviceAdded deviceAddedCallback           ;
 
