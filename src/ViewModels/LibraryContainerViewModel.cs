@@ -305,16 +305,16 @@ namespace MediaController.ViewModels
                         Action action = null;
 
                         {
-                            TypedWeakReference<LibraryContainerViewModel> tr;
+                            TypedWeakReference<LibraryContainerViewModel> weakReference;
                             LibraryContainerViewModel lc = null;
                             lock (pendingImageUpdates)
                             {
                                 if (pendingImageUpdates.Count == 0)
                                     break;
-                                tr = pendingImageUpdates.Pop();
-                                if (!tr.IsAlive)
+                                weakReference = pendingImageUpdates.Pop();
+                                if (!weakReference.IsAlive)
                                     continue;
-                                lc = tr.Target;
+                                lc = weakReference.Target;
                                 // Collected since the IsAlive check.
                                 if (lc == null)
                                     continue;

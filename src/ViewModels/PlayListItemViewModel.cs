@@ -266,7 +266,7 @@ namespace MediaController.ViewModels
 			Thread.CurrentThread.IsBackground = true;
 			Thread.CurrentThread.Priority = System.Threading.ThreadPriority.Lowest;
 			ContentDirectoryClass dir = null;
-			UPNPAVTOOLKITlib.IUPnPDevice d = null;
+			UPNPAVTOOLKITlib.IUPnPDevice internalDevice = null;
 			while (true)
 			{
 				try
@@ -288,30 +288,30 @@ namespace MediaController.ViewModels
 					{
 						Action createDirectory = null;
 						PlayListItemViewModel pl = null;
-						TypedWeakReference<PlayListItemViewModel> wfe;
+						TypedWeakReference<PlayListItemViewModel> weakReference;
 						lock (pendingImageUpdates)
 						{
 							if (pendingImageUpdates.Count == 0)
 							{
 								break;
 							}
-							wfe = pendingImageUpdates.Pop();
-							if (!wfe.IsAlive)
+							weakReference = pendingImageUpdates.Pop();
+							if (!weakReference.IsAlive)
 							{
 								continue;
 							}
-							pl = wfe.Target;
+							pl = weakReference.Target;
 						}
 						// The content directory is rebuilt on the UI thread only when the server
 						// device changes from the previous item.
-						if (d != pl._PlayListItem.DataItem.Server.InternalDevice)
+						if (internalDevice != pl._PlayListItem.DataItem.Server.InternalDevice)
 						{
 							Application.Current.Dispatcher.Invoke(createDirectory ?? (createDirectory = delegate()
 							{
 								dir = new ContentDirectoryClass();
 								dir.Init(pl._PlayListItem.DataItem.Server.InternalDevice);
 							}));
-							d = pl._PlayListItem.DataItem.Server.InternalDevice;
+							internalDevice = pl._PlayListItem.DataItem.Server.InternalDevice;
 						}
 
 						if (!String.IsNullOrEmpty(pl._PlayListItem.ArtUri))
