@@ -58,12 +58,6 @@ namespace MediaController
 				if (vm != null)
 				{
 					vm.ShowException(e.Exception);
-					Exception exception = e.Exception.InnerException;
-					string sTrace = null;
-					if (exception != null)
-					{
-						sTrace = exception.StackTrace;
-					}
 				}
 			}
 			catch (Exception ex)
